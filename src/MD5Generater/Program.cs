@@ -136,7 +136,7 @@ namespace MD5Generater
             List<string> mapping = new List<string>();
             try
             {
-                path = GetValidPath(path);
+                path = GetValidPath(Path.GetFullPath(path));
                 File.GetAttributes(path);
                 FileInfo rootInfo = new FileInfo(path);
                 if ((rootInfo.Attributes & FileAttributes.Directory) == FileAttributes.Directory)
@@ -145,10 +145,10 @@ namespace MD5Generater
                     // The list is written inside the folder it describes, so its own path is
                     // passed on to be left out of the hashing.
                     string md5FilePath = Path.Combine(path, dirInfo.Name + ".md5");
-                    // The trailing backslash makes the stripped names relative, e.g. root "C:\d"
+                    // The trailing separator makes the stripped names relative, e.g. root "C:\d"
                     // and file "C:\d\a\b.txt" give "a\b.txt". Because the root carries the "\\?\"
                     // prefix, FullName must carry it too for Replace to match.
-                    GetFileMD5Recursively(dirInfo, path + '\\', mapping, md5FilePath);
+                    GetFileMD5Recursively(dirInfo, path + Path.DirectorySeparatorChar, mapping, md5FilePath);
                     if (saveFile)
                     {
                         WriteMD5File(mapping, md5FilePath);
