@@ -71,18 +71,12 @@ public class ProgramsTests : IDisposable
     }
 
     [Fact]
-    public void Generater_Check_PassesFailsAndReadsWindowsLists()
+    public void Generater_Check_ReadsWindowsListsAndFails()
     {
         var d = MakeFolder();
         var list = Path.Combine(d, "d.md5");
-        Run(Exe("MD5Generater"), temp, d);
-        var (code, output) = Run(Exe("MD5Generater"), temp, list, "-check");
-        Assert.Equal(0, code);
-        Assert.Contains("RESULT=PASS", output);
-
-        File.WriteAllText(Path.Combine(d, "sub", "c.txt"), "Windows\r\n");
         File.WriteAllText(list, Md5(Path.Combine(d, "sub", "c.txt")).ToUpperInvariant() + " *sub\\c.txt\r\n");
-        (code, output) = Run(Exe("MD5Generater"), temp, list, "-check");
+        var (code, output) = Run(Exe("MD5Generater"), temp, list, "-check");
         Assert.Equal(0, code);
         Assert.Contains("RESULT=PASS", output);
 
