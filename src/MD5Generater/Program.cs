@@ -148,7 +148,7 @@ namespace MD5Generater
                     // The trailing separator makes the stripped names relative, e.g. root "C:\d"
                     // and file "C:\d\a\b.txt" give "a\b.txt". Because the root carries the "\\?\"
                     // prefix, FullName must carry it too for Replace to match.
-                    GetFileMD5Recursively(dirInfo, path + Path.DirectorySeparatorChar, mapping, md5FilePath);
+                    GetFileMD5Recursively(dirInfo, path.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, mapping, md5FilePath);
                     if (saveFile)
                     {
                         WriteMD5File(mapping, md5FilePath);

@@ -49,12 +49,15 @@ public class ProgramsTests : IDisposable
     public void Generater_Folder_ListsRelativeNamesAndSkipsItsOwnList()
     {
         var d = MakeFolder();
-        Run(Exe("MD5Generater"), temp, "d");
-        var (code, _) = Run(Exe("MD5Generater"), temp, "d");
+        // The second run, given with a trailing separator, finds the first run's list in place.
+        foreach (var given in new[] { "d", "d/" })
+        {
+            var (code, _) = Run(Exe("MD5Generater"), temp, given);
 
-        Assert.Equal(0, code);
-        Assert.Equal(new[] { Md5(Path.Combine(d, "a.txt")) + " *a.txt", Md5(Path.Combine(d, "b.txt")) + " *b.txt", Md5(Path.Combine(d, "sub", "c.txt")) + " *sub/c.txt" },
-            File.ReadAllLines(Path.Combine(d, "d.md5")));
+            Assert.Equal(0, code);
+            Assert.Equal(new[] { Md5(Path.Combine(d, "a.txt")) + " *a.txt", Md5(Path.Combine(d, "b.txt")) + " *b.txt", Md5(Path.Combine(d, "sub", "c.txt")) + " *sub/c.txt" },
+                File.ReadAllLines(Path.Combine(d, "d.md5")));
+        }
         Directory.Move(d, Path.Combine(temp, "d2"));
         Assert.Equal(0, Run(Exe("MD5Generater"), temp, "d2/d.md5", "-check").Code);
     }
