@@ -60,7 +60,7 @@ namespace MD5Generater
                                 ShowResultLOG("The check md5 path does not exist, please check!", "success");
                                 Environment.Exit(-99);
                             }
-                            var lines = ReadD5File(path);
+                            var lines = ReadMD5File(path);
                             foreach (var line in lines)
                             {
                                 // Lines split on '*' into exactly two parts: checksum before it,
@@ -232,7 +232,7 @@ namespace MD5Generater
             sw.Flush();
             sw.Close();
         }
-        static List<string> ReadD5File(string destPath)
+        static List<string> ReadMD5File(string destPath)
         {
             List<string> readLines = new List<string>();
             FileStream fs = new FileStream(destPath, FileMode.Open, FileAccess.Read);
