@@ -236,12 +236,12 @@ namespace MD5Generater
         {
             List<string> readLines = new List<string>();
             FileStream fs = new FileStream(destPath, FileMode.Open, FileAccess.Read);
-            StreamReader sw = new StreamReader(fs, Encoding.GetEncoding("big5"));
-            while (!sw.EndOfStream)
+            StreamReader sr = new StreamReader(fs, Encoding.GetEncoding("big5"));
+            while (!sr.EndOfStream)
             {
-                readLines.Add(sw.ReadLine());
+                readLines.Add(sr.ReadLine());
             }
-            sw.Close();
+            sr.Close();
             fs.Close();
             return readLines;
         }
