@@ -183,7 +183,7 @@ namespace MD5Generater
             {
                 return;
             }
-            var logDirPath = Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location) + "\\log";
+            var logDirPath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "\\log";
             if (!Directory.Exists(logDirPath))
             {
                 Directory.CreateDirectory(logDirPath);
@@ -270,7 +270,7 @@ namespace MD5Generater
         {
             using (var md5 = MD5.Create())
             {
-                using (var stream = System.IO.File.OpenRead(filePath))
+                using (var stream = File.OpenRead(filePath))
                 {
                     // Gives 32 lower-case hex digits with no separators, e.g.
                     // "d41d8cd98f00b204e9800998ecf8427e".
